@@ -3,7 +3,6 @@ using System.Threading;
 using System.Net.Sockets;
 using System.Drawing;
 using System.Windows.Forms;
-using ARMDriver_BrileliaLib;
 
 namespace Brilelia
 {
