@@ -11,7 +11,7 @@ namespace Brilelia
             {
                 if ((inputBuffer.Length % 16) != 0)
                 {
-                    byte[] newBuffer = new byte[inputBuffer.Length + inputBuffer.Length % 16];
+                    byte[] newBuffer = new byte[inputBuffer.Length + 16 - inputBuffer.Length % 16];
                     Array.Copy(inputBuffer, newBuffer, inputBuffer.Length);
                     inputBuffer = newBuffer;
                 }

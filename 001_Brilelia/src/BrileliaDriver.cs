@@ -164,11 +164,12 @@ namespace Brilelia
         /// </summary>
         internal void BrileliaObjectEventProc(BrileliaObject BrileliaObject, long State, double Value, DateTime? Time, bool IsInit)
         {
+            string time = Time.HasValue ? Time.Value.ToString("dd.MM.yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture) : "";
             string data = "ID=" + BrileliaObject.ID.ToString() + ";State=" + State.ToString() + ";Value=" + Value.ToString(CultureInfo.InvariantCulture) +
-                ";Time=" + (Time.HasValue ? Time.Value.ToString("dd.MM.yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture) : "") + ";";
+                ";Time=" + time + ";";
             _BrileliaSocket.SendAll(_BrileliaSocket.MakeContactMessage(SocketMessage.mtTS, data));
             if (!IsInit)
-                BrileliaDriverLogProc(BrileliaObject.Name + ": " + (Time.HasValue ? "состояние " + State.ToString() : "значение " + Value.ToString()));
+                BrileliaDriverLogProc(BrileliaObject.Name + ": " + (Time.HasValue ? "состояние " + State.ToString() + " (" + time + ")" : "значение " + Value.ToString()));
         }
 
         void ServerEventProc(ClientObject ClientObject, ServerEvent ServerEvent)
