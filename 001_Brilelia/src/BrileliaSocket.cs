@@ -96,7 +96,10 @@ namespace Brilelia
                 _WorkTimer.Start();
                 Socket.BeginAccept(new AsyncCallback(AcceptCallback), Socket);
             }
-            catch { }
+            catch
+            {
+                CallServerEvent(null, ServerEvent.PortBusy);
+            }
         }
 
         void CallServerRecive(ClientObject ClientObject, SocketMessage SocketMessage, string Data)

@@ -114,13 +114,11 @@ namespace Brilelia
                 e.Cancel = true;
             }
             base.OnFormClosing(e);
-        }
-
-        protected override void OnFormClosed(FormClosedEventArgs e)
-        {
-            _BrileliaDriver.Stop();
-            TrayIcon(2); // NIM_DELETE
-            base.OnFormClosed(e);
+            if (!e.Cancel)
+            {
+                _BrileliaDriver.Stop();
+                TrayIcon(2); // NIM_DELETE
+            }
         }
     }
 }
