@@ -35,6 +35,11 @@ namespace Brilelia.Tests
             Assert.True(filter.PreFilterMessage(ref message));
             Assert.True(form.Visible);
 
+            message = Message.Create(form.Handle, MainForm.MessageTaskIcon, System.IntPtr.Zero, MainForm.WM_RBUTTONUP);
+            Assert.True(filter.PreFilterMessage(ref message));
+            Assert.True(MainForm.TrayMenu.Visible);
+            MainForm.TrayMenu.Close();
+
             message = Message.Create(form.Handle, MainForm.WM_APP + 100, System.IntPtr.Zero, System.IntPtr.Zero);
             Assert.False(filter.PreFilterMessage(ref message));
 
