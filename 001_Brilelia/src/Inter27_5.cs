@@ -273,7 +273,7 @@ namespace Brilelia
             else
                 dataBytes[3] = 0x50;
 
-            Parent.Parent.Parent.BrileliaDriverLogProc("БРОСТ: " + Parent.IP + "; ИНТЕР: " + ID.ToString() + "; Выполнение команды ТУ: " + BrileliaCommand.BrileliaObject.Name + " [" + BrileliaCommand.BrileliaObject.State.ToString() + "]");
+            Parent.Parent.Parent.BrileliaDriverLogProc("БРОСТ: " + Parent.IP + "; ИНТЕР: " + ID.ToString() + "; Выполнение команды ТУ: " + BrileliaCommand.BrileliaObject.Name + " [" + BrileliaCommand.State.ToString() + "]");
             modbusResult.Data = TCPModbus.WriteMultipleRegisters(
                     Parent.BrileliaSocket,
                     ID,

@@ -123,7 +123,8 @@ namespace Brilelia.Tests
                 "<Buffer Type=\"TS\" Address=\"0\" Size=\"2\"/><Buffer Type=\"TU\" Address=\"10\" Size=\"2\"/>" +
                 "<Object ID=\"7\" Name=\"ТС\" HasTS=\"true\" TS_Address=\"0\" TS_Bit=\"1\"/>" +
                 "<Object ID=\"8\" Name=\"ТУ\" HasTU=\"true\" TU_Address=\"10\" TU_Bit=\"3\"/></Controller>" +
-                "<Controller Type=\"Inter27_5\" ID=\"2\" Name=\"Интер\" IsSyncTime=\"true\" StatBit=\"-1\"/></Host>", false, false, log, port);
+                "<Controller Type=\"Inter27_5\" ID=\"2\" Name=\"Интер\" IsSyncTime=\"true\" StatBit=\"-1\"><Buffer Type=\"TU\" Address=\"110\" Size=\"2\"/>" +
+                "<Object ID=\"10\" Name=\"ТУ Интер\" HasTU=\"true\" TU_Address=\"110\" TU_Bit=\"1\"/></Controller></Host>", false, false, log, port);
             driver.Start();
             Arm arm = new Arm(port);
             try
@@ -136,6 +137,8 @@ namespace Brilelia.Tests
                 arm.Send(SocketMessage.mtTU, "ID=9;State=1;");
                 Rig.WaitFor(() => { lock (writes) return writes.Exists(w => w.Contains("ID 1, функция 16, регистр 10: 00 03 00 50")); });
                 Assert.True(log.Logged("неизвестного объекта ID=9"));
+                arm.Send(SocketMessage.mtTU, "ID=10;State=1;");
+                Rig.WaitFor(() => log.Logged("Выполнение команды ТУ: ТУ Интер [1]"));
                 lock (writes) Assert.Contains(writes, w => w.Contains("ID 2, функция 16, регистр 588"));
 
                 arm.Send(SocketMessage.mtInit, "");
