@@ -13,6 +13,8 @@ namespace Brilelia
     /// </summary>
     public class BrileliaDriver
     {
+        // Время в журнале и в сообщениях АРМ
+        internal const string TimeFormat = "dd.MM.yyyy HH:mm:ss.fff";
         private int _Port;
         private bool _Debug;
         private bool _Emulate;
@@ -151,7 +153,7 @@ namespace Brilelia
                 {
                     try
                     {
-                        File.AppendAllText(_LogFile, time.ToString("dd.MM.yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + Message + Environment.NewLine);
+                        File.AppendAllText(_LogFile, time.ToString(TimeFormat, CultureInfo.InvariantCulture) + " " + Message + Environment.NewLine);
                     }
                     catch { }
                 }
@@ -164,7 +166,7 @@ namespace Brilelia
         /// </summary>
         internal void BrileliaObjectEventProc(BrileliaObject BrileliaObject, long State, double Value, DateTime? Time, bool IsInit)
         {
-            string time = Time.HasValue ? Time.Value.ToString("dd.MM.yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture) : "";
+            string time = Time.HasValue ? Time.Value.ToString(TimeFormat, CultureInfo.InvariantCulture) : "";
             string data = "ID=" + BrileliaObject.ID.ToString() + ";State=" + State.ToString() + ";Value=" + Value.ToString(CultureInfo.InvariantCulture) +
                 ";Time=" + time + ";";
             _BrileliaSocket.SendAll(_BrileliaSocket.MakeContactMessage(SocketMessage.mtTS, data));

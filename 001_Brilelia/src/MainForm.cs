@@ -74,7 +74,7 @@ namespace Brilelia
             {
                 BeginInvoke((MethodInvoker)delegate
                 {
-                    _LogListView.Items.Add(new ListViewItem(new string[] { Time.ToString("dd.MM.yyyy HH:mm:ss.fff"), Message })).EnsureVisible();
+                    _LogListView.Items.Add(new ListViewItem(new string[] { Time.ToString(BrileliaDriver.TimeFormat), Message })).EnsureVisible();
                 });
             }
             catch { }
