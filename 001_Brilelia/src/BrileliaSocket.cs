@@ -98,6 +98,7 @@ namespace Brilelia
             }
             catch
             {
+                Socket.Close();
                 CallServerEvent(null, ServerEvent.PortBusy);
             }
         }
@@ -167,7 +168,7 @@ namespace Brilelia
             }
             catch
             {
-               
+                ClientDisconnect((ClientObject)ar.AsyncState);
             }
         }
 
@@ -180,11 +181,12 @@ namespace Brilelia
                     for (int i = 0; i < _Clients.Count; i++)
                     {
                         ClientObject ClientObject = (ClientObject)_Clients[i];
-                        ClientObject.Socket.Shutdown(SocketShutdown.Both);
+                        try { ClientObject.Socket.Shutdown(SocketShutdown.Both); } catch { }
                         ClientObject.Socket.Close();
                     }
                     _Clients.Clear();
 					Socket.Close();
+					_WorkTimer.Stop();
 				}
 			} catch {}
         }
@@ -229,8 +231,8 @@ namespace Brilelia
                 MakeSocketEvent(ClientObject, (SocketMessage)message_type, Param);
             }
             catch {
-                int I = TmpStr.IndexOf("<<<");
-                ClientObject.Data =TmpStr.Substring(I);
+                int I = TmpStr.IndexOf("<<<", 1);
+                ClientObject.Data = I == -1 ? "" : TmpStr.Substring(I);
             }
             if (TmpStr.Length > 0) ParseSocketData(ClientObject);
         }
@@ -240,30 +242,33 @@ namespace Brilelia
             switch (SocketMessage)
             {
                 case SocketMessage.cipMsgReserved:
-                    switch (GetParamFromString(Data, "Login"))
+                    lock (ClientsArrayLockObject)
                     {
-                        case "ARM_SERVER":
-                            if (IsARM_SERVERConnected())
-                            {
-                                this.ClientDisconnect(ClientObject);
-                                return;
-                            }
-                            ClientObject.Name = "ARM_SERVER";
-                            CallServerEvent(ClientObject, ServerEvent.ClientConnected);
-                            break;
-                        case "ARM_TM":
-                            if (IsARM_TMConnected())
-                            {
-                                this.ClientDisconnect(ClientObject);
-                                return;
-                            }
-                            ClientObject.Name = "ARM_TM";
-                            CallServerEvent(ClientObject, ServerEvent.ClientConnected);
-                            break;
+                        switch (GetParamFromString(Data, "Login"))
+                        {
+                            case "ARM_SERVER":
+                                if (IsARM_SERVERConnected())
+                                {
+                                    this.ClientDisconnect(ClientObject);
+                                    return;
+                                }
+                                ClientObject.Name = "ARM_SERVER";
+                                CallServerEvent(ClientObject, ServerEvent.ClientConnected);
+                                break;
+                            case "ARM_TM":
+                                if (IsARM_TMConnected())
+                                {
+                                    this.ClientDisconnect(ClientObject);
+                                    return;
+                                }
+                                ClientObject.Name = "ARM_TM";
+                                CallServerEvent(ClientObject, ServerEvent.ClientConnected);
+                                break;
+                        }
                     }
                     CallServerEvent(ClientObject, ServerEvent.ClientAuthorization);
                     break;
-                case SocketMessage.mtTU: CallServerRecive(ClientObject, SocketMessage.mtTU, Data); break;
+                case SocketMessage.mtTU: if (ClientObject.Name != null) CallServerRecive(ClientObject, SocketMessage.mtTU, Data); break;
                 case SocketMessage.mtInit: CallServerRecive(ClientObject, SocketMessage.mtInit, Data); break;
             }
         }
@@ -356,7 +361,7 @@ namespace Brilelia
                         {
                             _Clients.RemoveAt(Index);
                             CallServerEvent(ClientObject, ServerEvent.ClientDisconnected);
-                            ClientObject.Socket.Shutdown(SocketShutdown.Both);
+                            try { ClientObject.Socket.Shutdown(SocketShutdown.Both); } catch { }
                             ClientObject.Socket.Close();
                             return;
                         }

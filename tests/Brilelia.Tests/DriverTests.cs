@@ -24,7 +24,7 @@ namespace Brilelia.Tests
         }
 
         /// <summary>
-        /// An ARM client: logs in as ARM_SERVER and collects what the driver sends.
+        /// An ARM client: collects what the driver sends.
         /// </summary>
         class Arm
         {
@@ -45,13 +45,18 @@ namespace Brilelia.Tests
                     }
                     catch { }
                 }) { IsBackground = true }.Start();
-                Send(SocketMessage.cipMsgReserved, "Login=ARM_SERVER;");
             }
 
             internal void Send(SocketMessage Type, string Data)
             {
-                byte[] bytes = Encoding.GetEncoding(1251).GetBytes(new BrileliaSocket().MakeContactMessage(Type, Data));
+                Write(new BrileliaSocket().MakeContactMessage(Type, Data));
+            }
+
+            internal void Write(string Text)
+            {
+                byte[] bytes = Encoding.GetEncoding(1251).GetBytes(Text);
                 _Client.GetStream().Write(bytes, 0, bytes.Length);
+                Thread.Sleep(100);
             }
 
             internal bool Got(string Data)
@@ -59,9 +64,11 @@ namespace Brilelia.Tests
                 lock (_Received) return _Received.ToString().Contains(Data);
             }
 
-            internal void Close()
+            internal void Close(bool Reset = false)
             {
-                _Client.Close();
+                // A zero linger resets the connection instead of closing it.
+                if (Reset) _Client.Client.LingerState = new LingerOption(true, 0);
+                _Client.Client.Close();
             }
         }
 
@@ -129,6 +136,12 @@ namespace Brilelia.Tests
             Arm arm = new Arm(port);
             try
             {
+                // A command before the login is ignored; a frame with a bad size or type is
+                // dropped and the next one is read.
+                arm.Send(SocketMessage.mtTU, "ID=5;State=1;");
+                arm.Write("<<<{0000000001}[+00000000x0]x[0000]>>>");
+                arm.Write("<<<{00000000x1}[+0000000000]x[0000]>>>");
+                arm.Send(SocketMessage.cipMsgReserved, "Login=ARM_SERVER;");
                 Rig.WaitFor(() => log.Logged("авторизация клиента ARM_SERVER"));
                 adapter.Set(1, 0, new byte[] { 0x00, 0x01 });
                 Rig.WaitFor(() => arm.Got("ID=7;State=1;Value=0;Time="));
@@ -137,6 +150,7 @@ namespace Brilelia.Tests
                 arm.Send(SocketMessage.mtTU, "ID=9;State=1;");
                 Rig.WaitFor(() => { lock (writes) return writes.Exists(w => w.Contains("ID 1, функция 16, регистр 10: 00 03 00 50")); });
                 Assert.True(log.Logged("неизвестного объекта ID=9"));
+                Assert.False(log.Logged("ID=5"));
                 arm.Send(SocketMessage.mtTU, "ID=10;State=1;");
                 Rig.WaitFor(() => log.Logged("Выполнение команды ТУ: ТУ Интер [1]"));
                 lock (writes) Assert.Contains(writes, w => w.Contains("ID 2, функция 16, регистр 588"));
@@ -144,6 +158,8 @@ namespace Brilelia.Tests
                 arm.Send(SocketMessage.mtInit, "");
                 Rig.WaitFor(() => arm.Got("ID=100;State=0;"));
                 Assert.True(arm.Got("ID=8;State=0;"));
+                arm.Close(true);
+                Rig.WaitFor(() => log.Logged("отключен клиент ARM_SERVER"));
             }
             finally
             {
