@@ -177,7 +177,8 @@ namespace Brilelia
 
         /// <summary>
         /// Returns the buffer at the current index, then advances the index. When the index is past
-        /// the last buffer, it is reset to 0 and buffer 0 is returned without advancing.
+        /// the last buffer, it is reset to 0 and buffer 0 is returned without advancing. With no
+        /// buffers it returns null.
         /// </summary>
         internal BrileliaBuffer NextBuffer
         {
@@ -186,7 +187,7 @@ namespace Brilelia
                 if (BrileliaBuffers.Count == 0 || _CurrentBrileliaBufferIndex > BrileliaBuffers.Count - 1)
                 {
                     _CurrentBrileliaBufferIndex = 0;
-                    return (BrileliaBuffers[_CurrentBrileliaBufferIndex]);
+                    return (BrileliaBuffers.Count == 0 ? null : BrileliaBuffers[_CurrentBrileliaBufferIndex]);
                 }
                 else
                 {

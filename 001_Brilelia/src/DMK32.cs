@@ -116,7 +116,7 @@ namespace Brilelia
 						BrileliaObject BO=PollResult .BrileliaBuffer .BrileliaObjectList [i];
 				
 						// Вычислить адрес
-						int A=BO .TI_Address-PollResult .BrileliaBuffer .Address;
+						int A=(BO .TI_Address-PollResult .BrileliaBuffer .Address)*2;
 						Byte BH=RawData [A++];
 						Byte BL=RawData [A++];
 						Byte BH2=RawData [A++];

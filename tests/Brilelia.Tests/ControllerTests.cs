@@ -115,10 +115,13 @@ namespace Brilelia.Tests
             Assert.Equal(-200.0, second.Value);
 
             BrileliaController dmk32 = Controller(rig, "DMK32");
-            BrileliaBufferTI dword = Buffer<BrileliaBufferTI>(dmk32, 400, 4);
+            Assert.Equal(RWState.NotDefined, dmk32.PollTI().State);
+            BrileliaBufferTI dword = Buffer<BrileliaBufferTI>(dmk32, 400, 8);
             BrileliaObject counter = Object(dword, "Счетчик", 400);
-            Analize(dmk32, dword, false, 0x00, 0x01, 0x00, 0x02);
+            BrileliaObject counter2 = Object(dword, "Счетчик 2", 402);
+            Analize(dmk32, dword, false, 0x00, 0x01, 0x00, 0x02, 0x00, 0x00, 0x01, 0x00);
             Assert.Equal(65538.0, counter.Value);
+            Assert.Equal(256.0, counter2.Value);
 
             BrileliaController asutp = Controller(rig, "BufferASU_TP");
             BrileliaBufferTI bytes = Buffer<BrileliaBufferTI>(asutp, 20, 4);
