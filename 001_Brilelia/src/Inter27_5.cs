@@ -93,7 +93,7 @@ namespace Brilelia
 
                 // The block starts at register 588. The count passed is the byte length (8), the
                 // same convention Poll uses with KvitSize.
-                TCPModbus.WriteMultipleRegisters(
+                byte[] reply = TCPModbus.WriteMultipleRegisters(
                     Parent.BrileliaSocket,
                     ID,
                     0x10,
@@ -106,6 +106,12 @@ namespace Brilelia
                     Parent,
                     Parent.TCPTimeout1,
                     Parent.TCPTimeout2);
+
+                if (TCPModbus.CheckForError(reply) != null)
+                    throw new Exception();
+
+                if (!TCPModbus.CheckCRC(reply))
+                    throw new Exception();
 
                 Parent.Parent.Parent.BrileliaDriverLogProc("БРОСТ: " + Parent.IP + "; ИНТЕР: " + ID.ToString() + "; Синхронизация времени");
                 _IsTimeSinchronized = true;

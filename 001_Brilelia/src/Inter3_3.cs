@@ -92,7 +92,7 @@ namespace Brilelia
                 data[7] = (byte)((byte)(time.Year - 2000) | 0x80);
 
                 // The block starts at register 588 and the count passed is the byte length, 8.
-                TCPModbus.WriteMultipleRegisters(
+                byte[] reply = TCPModbus.WriteMultipleRegisters(
                     Parent.BrileliaSocket,
                     ID,
                     0x10,
@@ -105,6 +105,12 @@ namespace Brilelia
                     Parent,
                     Parent.TCPTimeout1,
                     Parent.TCPTimeout2);
+
+                if (TCPModbus.CheckForError(reply) != null)
+                    throw new Exception();
+
+                if (!TCPModbus.CheckCRC(reply))
+                    throw new Exception();
 
                 Parent.Parent.Parent.BrileliaDriverLogProc("БРОСТ: " + Parent.IP + "; ИНТЕР: " + ID.ToString() + "; Синхронизация времени");
                 _IsTimeSinchronized = true;

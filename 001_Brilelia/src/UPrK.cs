@@ -102,9 +102,11 @@ namespace Brilelia
                 // Bit 7 is set on top of the year offset from 2000, so 2024 is sent as 24 | 128 =
                 // 152.
                 dataTime[5] = (byte)((byte)(now.Year - 2000) | 128);
-                TCPModbus.WriteMultipleRegisters(Parent.BrileliaSocket, ID, 16, 590, 6, dataTime, Parent.ControllerReportTimeOut, Parent.IsSecure, Parent.AES128_SESSION_KEY, Parent, Parent.TCPTimeout1, Parent.TCPTimeout2);
-                // The flag is set only when the write returns without an exception; a failure
-                // leaves it false so synchronization can be tried again.
+                byte[] Reply = TCPModbus.WriteMultipleRegisters(Parent.BrileliaSocket, ID, 16, 590, 6, dataTime, Parent.ControllerReportTimeOut, Parent.IsSecure, Parent.AES128_SESSION_KEY, Parent, Parent.TCPTimeout1, Parent.TCPTimeout2);
+                if (TCPModbus.CheckForError(Reply) != null) throw new Exception();
+                if (!TCPModbus.CheckCRC(Reply)) throw new Exception();
+                // The flag is set only when the controller answers the write without an error; a
+                // failure leaves it false so synchronization can be tried again.
                 _IsTimeSinchronized = true;
             }
             catch { }
