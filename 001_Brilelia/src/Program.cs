@@ -30,8 +30,11 @@ namespace Brilelia
                 Mtx = null;
             }
 
-            // Created already owned by this thread; it is held until Close at the end of Main.
-            Mtx = new Mutex(true, strMyMutex);
+            // Created already owned by this thread; it is held until Close at the end of Main. A copy
+            // started at the same moment finds it created by the other one and exits.
+            Boolean bCreatedNew;
+            Mtx = new Mutex(true, strMyMutex, out bCreatedNew);
+            if (!bCreatedNew) return;
             #endregion
 
             #region Разобрать входные параметры
