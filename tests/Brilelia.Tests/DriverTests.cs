@@ -56,7 +56,6 @@ namespace Brilelia.Tests
             {
                 byte[] bytes = Encoding.GetEncoding(1251).GetBytes(Text);
                 _Client.GetStream().Write(bytes, 0, bytes.Length);
-                Thread.Sleep(100);
             }
 
             internal bool Got(string Data)
@@ -140,6 +139,8 @@ namespace Brilelia.Tests
                 // dropped and the next one is read.
                 arm.Send(SocketMessage.mtTU, "ID=5;State=1;");
                 arm.Write("<<<{0000000001}[+00000000x0]x[0000]>>>");
+                // The bad type arrives alone, with no next frame behind it.
+                Thread.Sleep(100);
                 arm.Write("<<<{00000000x1}[+0000000000]x[0000]>>>");
                 arm.Send(SocketMessage.cipMsgReserved, "Login=ARM_SERVER;");
                 Rig.WaitFor(() => log.Logged("авторизация клиента ARM_SERVER"));
