@@ -189,12 +189,11 @@ namespace Brilelia
                                 int hour = dataBytes[dataBytes.Length - 4];
                                 int minute = dataBytes[dataBytes.Length - 5];
                                 int second = dataBytes[dataBytes.Length - 6];
-                                int microsecond;
-                                microsecond = dataBytes[dataBytes.Length - 7] << 8;
-                                microsecond |= dataBytes[dataBytes.Length - 8];
+                                int millisecond = dataBytes[dataBytes.Length - 7] << 8;
+                                millisecond |= dataBytes[dataBytes.Length - 8];
                                 // An invalid field, such as month 0, makes the constructor throw,
                                 // and the catch below falls back to the PC clock.
-                                stateTime = new DateTime(year, month, day, hour, minute, second, microsecond);
+                                stateTime = new DateTime(year, month, day, hour, minute, second, millisecond);
                             }
                             else
                                 stateTime = DateTime.Now;

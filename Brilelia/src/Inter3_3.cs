@@ -186,12 +186,11 @@ namespace Brilelia
                                 int hour = dataBytes[dataBytes.Length - 4];
                                 int minute = dataBytes[dataBytes.Length - 5];
                                 int second = dataBytes[dataBytes.Length - 6];
-                                int microsecond;
-                                microsecond = dataBytes[dataBytes.Length - 7] << 8;
-                                microsecond |= dataBytes[dataBytes.Length - 8];
+                                int millisecond = dataBytes[dataBytes.Length - 7] << 8;
+                                millisecond |= dataBytes[dataBytes.Length - 8];
                                 // Invalid fields make the constructor throw, and the catch uses
                                 // the PC clock instead.
-                                stateTime = new DateTime(year, month, day, hour, minute, second, microsecond);
+                                stateTime = new DateTime(year, month, day, hour, minute, second, millisecond);
                             }
                             else
                                 stateTime = DateTime.Now;

@@ -169,10 +169,10 @@ namespace Brilelia
                                 int day = data[data.Length - 3];
                                 int hour = data[data.Length - 4];
                                 int minutes = data[data.Length - 5];
-                                int ses = data[data.Length - 6];
+                                int sec = data[data.Length - 6];
                                 int msec = (int)(data[data.Length - 7] << 8);
                                 msec = msec | data[data.Length - 8];
-                                dt = new DateTime(year, month, day, hour, minutes, ses, msec);
+                                dt = new DateTime(year, month, day, hour, minutes, sec, msec);
                             }
                             else
                             {
