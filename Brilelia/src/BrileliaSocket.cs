@@ -231,8 +231,8 @@ namespace Brilelia
                 MakeSocketEvent(ClientObject, (SocketMessage)message_type, Param);
             }
             catch {
-                int I = TmpStr.IndexOf("<<<", 1);
-                ClientObject.Data = I == -1 ? "" : TmpStr.Substring(I);
+                int NextFrame = TmpStr.IndexOf("<<<", 1);
+                ClientObject.Data = NextFrame == -1 ? "" : TmpStr.Substring(NextFrame);
             }
             if (TmpStr.Length > 0) ParseSocketData(ClientObject);
         }
@@ -275,11 +275,11 @@ namespace Brilelia
 
         public string MakeContactMessage( SocketMessage SocketMessage, string data)
         {
-            string I = (int)SocketMessage <0 ? "" : "+";
-            String Size = "<<<{" + data.Length.ToString("0000000000") + "}[" + I +((int)SocketMessage).ToString("0000000000") + "]";
-            String S2 = "[0000]>>>";
+            string Sign = (int)SocketMessage <0 ? "" : "+";
+            String Header = "<<<{" + data.Length.ToString("0000000000") + "}[" + Sign +((int)SocketMessage).ToString("0000000000") + "]";
+            String Trailer = "[0000]>>>";
             
-            return Size + data + S2;
+            return Header + data + Trailer;
         }
 
         public void SendAll(string data)
