@@ -99,7 +99,7 @@ namespace Brilelia
 						Byte BL=RawData [A];
 					
 						// Вычислить значение
-						double D=(float)BitConverter .ToInt16 (new Byte []{BL,BH},0)*BO.TI_Koeff ;
+						double D=BitConverter .ToInt16 (new Byte []{BL,BH},0)*BO.TI_Koeff ;
 
 						// Занести в BrileliaObject и проверить, не надо ли вызвать событие
 						if(!BO.Value.Equals(D))

@@ -88,7 +88,7 @@ namespace Brilelia
 
             this.Parent.Parent.Parent.BrileliaDriverLogProc("TELVELIN: "+Parent.IP+"; АСУТП: "+ID.ToString()+"; Выполнение команды ТУ: " + BrileliaCommand.BrileliaObject.Name + " [" + BrileliaCommand.State.ToString() + "]");
 
-            Result.Data = TCPModbus.WriteMultipleRegisters(this.Parent.BrileliaSocket, this.Parent.ID, 16, BrileliaCommand.BrileliaObject.ParentTUBuffer.Address, (ushort)(4), btResult, (ushort)this.Parent.ControllerReportTimeOut, this.Parent.IsSecure, this.Parent.AES128_SESSION_KEY, this.Parent, this.Parent.TCPTimeout1, this.Parent.TCPTimeout2);
+            Result.Data = TCPModbus.WriteMultipleRegisters(this.Parent.BrileliaSocket, this.Parent.ID, 16, BrileliaCommand.BrileliaObject.ParentTUBuffer.Address, 4, btResult, (ushort)this.Parent.ControllerReportTimeOut, this.Parent.IsSecure, this.Parent.AES128_SESSION_KEY, this.Parent, this.Parent.TCPTimeout1, this.Parent.TCPTimeout2);
             return Result;
         }
 
@@ -106,7 +106,7 @@ namespace Brilelia
                     if (PollBrileliaBuffer == null) throw new Exception();
                 }
 
-                Result.Data = TCPModbus.ReadBuffer(this.Parent.BrileliaSocket, this.Parent.ID, 3, (ushort)PollBrileliaBuffer.Address, (ushort)(PollBrileliaBuffer.Size / 2), (ushort)this.Parent.ControllerReportTimeOut, this.Parent.IsSecure, this.Parent.AES128_SESSION_KEY, this.Parent, this.Parent.TCPTimeout1, this.Parent.TCPTimeout2);
+                Result.Data = TCPModbus.ReadBuffer(this.Parent.BrileliaSocket, this.Parent.ID, 3, PollBrileliaBuffer.Address, PollBrileliaBuffer.Size / 2, (ushort)this.Parent.ControllerReportTimeOut, this.Parent.IsSecure, this.Parent.AES128_SESSION_KEY, this.Parent, this.Parent.TCPTimeout1, this.Parent.TCPTimeout2);
                 Result.BrileliaBuffer = PollBrileliaBuffer;
                 if (TCPModbus.CheckForError(Result.Data) != null) throw new Exception();
                 if (!TCPModbus.CheckCRC(Result.Data)) throw new Exception();

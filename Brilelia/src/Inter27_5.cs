@@ -89,7 +89,7 @@ namespace Brilelia
                 data[6] = (byte)time.Month;
                 // The year is sent as an offset from 2000 with the top bit set. This leaves 7 bits
                 // for the offset.
-                data[7] = (byte)((byte)(time.Year - 2000) | 0x80);
+                data[7] = (byte)((time.Year - 2000) | 0x80);
 
                 // The block starts at register 588. The count passed is the byte length (8), the
                 // same convention Poll uses with KvitSize.

@@ -11,7 +11,7 @@ namespace Brilelia
 	{
 		public bool PreFilterMessage(ref Message aMessage)
 		{
-			if (aMessage.Msg == (long)MainForm.MessageTerminate)
+			if (aMessage.Msg == MainForm.MessageTerminate)
 			//Сообщение - закрытие драйвера
 			{
 				// Tag = 1 is set on the first open form before exiting, so that form can tell a
@@ -20,7 +20,7 @@ namespace Brilelia
                 Application.Exit();
 				return true;
 			}
-			else if (aMessage.Msg == (long)MainForm.MessageStatusQuery)
+			else if (aMessage.Msg == MainForm.MessageStatusQuery)
 			//Сообщение - запрос статуса
 			{
                 // The launcher passes its own window handle in LParam; it is kept so the status
@@ -30,7 +30,7 @@ namespace Brilelia
                     MainForm.PostMessage(MainForm.ARMLauncherHandle, MainForm.MessageStatusReport, MainForm.atDriver, Application.OpenForms[0].Handle);
 				return true;
 			}
-			else if (aMessage.Msg == (long)MainForm.MessageStatusShow)
+			else if (aMessage.Msg == MainForm.MessageStatusShow)
 			//Сообщение - Показать драйвер
 			{
 				Application.OpenForms[0].Visible = true;
@@ -38,7 +38,7 @@ namespace Brilelia
                 Application.OpenForms[0].BringToFront();
 				return true;
 			}
-			else if (aMessage.Msg == (long)MainForm.MessageTaskIcon)
+			else if (aMessage.Msg == MainForm.MessageTaskIcon)
 			//Сообщение - событие иконки в трее
 			{
 				// Only the right-button release opens the menu; every other tray event is still

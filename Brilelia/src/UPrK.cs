@@ -101,7 +101,7 @@ namespace Brilelia
                 dataTime[4] = Convert.ToByte(now.Month);
                 // Bit 7 is set on top of the year offset from 2000, so 2024 is sent as 24 | 128 =
                 // 152.
-                dataTime[5] = (byte)((byte)(now.Year - 2000) | 128);
+                dataTime[5] = (byte)((now.Year - 2000) | 128);
                 byte[] Reply = TCPModbus.WriteMultipleRegisters(Parent.BrileliaSocket, ID, 16, 590, 6, dataTime, Parent.ControllerReportTimeOut, Parent.IsSecure, Parent.AES128_SESSION_KEY, Parent, Parent.TCPTimeout1, Parent.TCPTimeout2);
                 if (TCPModbus.CheckForError(Reply) != null) throw new Exception();
                 if (!TCPModbus.CheckCRC(Reply)) throw new Exception();
@@ -170,7 +170,7 @@ namespace Brilelia
                                 int hour = data[data.Length - 4];
                                 int minutes = data[data.Length - 5];
                                 int sec = data[data.Length - 6];
-                                int msec = (int)(data[data.Length - 7] << 8);
+                                int msec = data[data.Length - 7] << 8;
                                 msec = msec | data[data.Length - 8];
                                 dt = new DateTime(year, month, day, hour, minutes, sec, msec);
                             }
