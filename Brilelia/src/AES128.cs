@@ -21,8 +21,7 @@ namespace Brilelia
                 RijndaelCipher.Mode = CipherMode.ECB;
                 RijndaelCipher.Padding = PaddingMode.Zeros;
                 ICryptoTransform Transform = RijndaelCipher.CreateEncryptor(Key, null);
-                byte[] result = Transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
-                return result;
+                return Transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
             }
             catch
             {
@@ -39,8 +38,7 @@ namespace Brilelia
                 RijndaelCipher.Mode = CipherMode.ECB;
                 RijndaelCipher.Padding = PaddingMode.Zeros;
                 ICryptoTransform Transform = RijndaelCipher.CreateDecryptor(Key, null);
-                byte[] result = Transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
-                return result;
+                return Transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
             }
             catch
             {

@@ -13,8 +13,7 @@ namespace Brilelia
                 RijndaelCipher.Mode = CipherMode.ECB;
                 RijndaelCipher.Padding = PaddingMode.PKCS7;
                 ICryptoTransform Transform = RijndaelCipher.CreateEncryptor(Key, null);
-                byte[] result = Transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
-                return result;
+                return Transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
             }
             catch
             {
@@ -31,8 +30,7 @@ namespace Brilelia
                 RijndaelCipher.Mode = CipherMode.ECB;
                 RijndaelCipher.Padding = PaddingMode.PKCS7;
                 ICryptoTransform Transform = RijndaelCipher.CreateDecryptor(Key, null);
-                byte[] result = Transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
-                return result;
+                return Transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
             }
             catch
             {

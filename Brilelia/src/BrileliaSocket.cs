@@ -340,7 +340,7 @@ namespace Brilelia
             try
             {
                 handler = (Socket)ar.AsyncState;
-                int bytesSent = handler.EndSend(ar);
+                handler.EndSend(ar);
             }
             catch
             {

@@ -78,9 +78,7 @@ namespace Brilelia
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            Boolean bHashOK = false;
-
-            bHashOK = Support.ChecksumVerification(Application.ExecutablePath);
+            Boolean bHashOK = Support.ChecksumVerification(Application.ExecutablePath);
             // -no_check_CRC lets the driver start even when the executable fails its checksum.
             if (bHashOK || !bCRC)
             {
